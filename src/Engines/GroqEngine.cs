@@ -28,7 +28,7 @@ public sealed class GroqEngine : AiEngineBase
     /// <summary>
     /// Shared Groq rate limiter: 20 calls per 1-minute window.
     /// </summary>
-    private static readonly GroqRateLimiter RateLimiter = new(permitLimit: 20, window: TimeSpan.FromMinutes(1));
+    private static readonly GroqRateLimiter RateLimiter = new(maxRequestsPerWindow: 20, windowDuration: TimeSpan.FromMinutes(1));
 
     public GroqEngine(Settings.AiEngineSettings settings, HttpClient? httpClient = null, ILogger? logger = null)
         : base(settings, httpClient, logger)
@@ -70,7 +70,7 @@ public sealed class GroqEngine : AiEngineBase
         }
 
         // --- Key Rotation Integration ---
-        AiKeyInfo? keyInfo = Settings.SelectKey(isCloudEngine: true);
+        AiKeyInfo? keyInfo = Settings.SelectKey(preferFree: true);
         // Key order: rotated key, then the configured key, then GROQ_API_KEY. A rotated key that
         // is null falls through, but an empty string does not, and the whitespace check below then
         // fails the call.

@@ -44,7 +44,7 @@ public sealed class HuggingFaceEngine : AiEngineBase
             : Settings.GetEffectiveModel();
 
         // --- Key Rotation Integration ---
-        AiKeyInfo? keyInfo = Settings.SelectKey(isCloudEngine: true);
+        AiKeyInfo? keyInfo = Settings.SelectKey(preferFree: true);
         // Key order is the same as in the Groq engine, with HF_TOKEN as the last resort.
         var apiKey = keyInfo?.Key ?? Settings.ApiKey ?? Environment.GetEnvironmentVariable("HF_TOKEN");
 

@@ -76,8 +76,8 @@ public static class ServiceCollectionExtensions
         // 6. Register the AI Orchestration Coordinator
         services.TryAddSingleton(sp => new AiManager(
             sp.GetRequiredService<global::Galvaza.Shared.AI.Settings.AiSettings>(),
-            dbConnection,
-            userCallbackHandler));
+            sp.GetRequiredService<AiToolRegistry>(),
+            dbConnection) { UserCallbackHandler = userCallbackHandler });
 
         return services;
     }

@@ -96,6 +96,11 @@ public sealed class AiSettings
     public static string DefaultSettingsFilePath => Path.Combine(DefaultSettingsDirectory, "settings.json");
 
     /// <summary>
+    /// Settings of the standard file, as <see cref="Load"/> gives them.
+    /// </summary>
+    public static AiSettings CreateDefault() => Load();
+
+    /// <summary>
     /// Loads settings from the standard JSON file, or creates a new default file if missing.
     /// </summary>
     public static AiSettings Load(string? customFilePath = null)
