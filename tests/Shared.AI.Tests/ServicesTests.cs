@@ -102,6 +102,21 @@ public class ServicesTests
     }
 
     [Fact]
+    public async Task ToolFailuresBecomeResultsAndANameIsRegisteredOnce()
+    {
+        var registry = new AiToolRegistry();
+        registry.Register(new AiTool { Name = "clock", Handler = (_, _) => Task.FromResult("old") });
+        registry.Register(new AiTool { Name = "clock", Handler = (_, _) => throw new InvalidOperationException("stopped") });
+
+        var failing = await registry.ExecuteToolCallAsync(new AiToolCallRequest { ToolName = "clock" });
+        var unknown = await registry.ExecuteToolCallAsync(new AiToolCallRequest { ToolName = "weather" });
+
+        Assert.Single(registry.Tools);
+        Assert.Contains("stopped", failing.Result);
+        Assert.Contains("unknown tool 'weather'", unknown.Result);
+    }
+
+    [Fact]
     public async Task ImageContentIsADataUrlOfASupportedType()
     {
         var path = TempFile(".PNG", [1, 2, 3]);

@@ -39,9 +39,12 @@ internal static class TestEnvironment
         var path = TempFile(".json");
         File.WriteAllText(path, File.ReadAllText("settings.json").Replace("http://127.0.0.1:5199", stubUrl.TrimEnd('/')));
         var settings = AiSettings.Load(path);
-        foreach (var engine in settings.GetAllEngineSettings().Where(_ => enabled.Length > 0))
+        if (enabled.Length > 0)
         {
-            engine.IsEnabled = enabled.Contains(engine.EngineName);
+            foreach (var engine in settings.GetAllEngineSettings())
+            {
+                engine.IsEnabled = enabled.Contains(engine.EngineName);
+            }
         }
 
         return settings;
