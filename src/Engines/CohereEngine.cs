@@ -65,7 +65,7 @@ public sealed class CohereEngine : AiEngineBase
 
 		try
 		{
-			var response = await HttpClient.SendAsync(httpRequest, cancellationToken);
+			using var response = await HttpClient.SendAsync(httpRequest, cancellationToken);
 			var res = await response.Content.ReadAsStringAsync(cancellationToken);
 			if (response.IsSuccessStatusCode)
 			{
@@ -92,6 +92,10 @@ public sealed class CohereEngine : AiEngineBase
 			}
 
 			return AiResponse.Fail($"Cohere API error ({response.StatusCode}): {res}", Name, model);
+		}
+		catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+		{
+			throw;
 		}
 		catch (Exception ex)
 		{

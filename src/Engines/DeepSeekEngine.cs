@@ -85,7 +85,7 @@ public sealed class DeepSeekEngine : AiEngineBase
 
 		try
 		{
-			var response = await HttpClient.SendAsync(httpRequest, cancellationToken);
+			using var response = await HttpClient.SendAsync(httpRequest, cancellationToken);
 			// The body is read before the status check so that error replies can carry the
 			// server's text.
 			var res = await response.Content.ReadAsStringAsync(cancellationToken);
@@ -116,10 +116,14 @@ public sealed class DeepSeekEngine : AiEngineBase
 
 			return AiResponse.Fail($"DeepSeek API error ({response.StatusCode}): {res}", Name, model);
 		}
+		catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+		{
+			throw;
+		}
 		catch (Exception ex)
 		{
-			// Network, parse and cancellation exceptions all become a failed response instead of
-			// propagating.
+			// Network, parse and timeout exceptions all become a failed response instead of
+			// propagating; only the caller's cancellation propagates.
 			return AiResponse.Fail($"DeepSeek exception: {ex.Message}", Name, model);
 		}
 	}

@@ -291,6 +291,10 @@ public sealed class GeminiEngine : AiEngineBase
 			// tool rounds.
 			return AiResponse.Fail("Gemini tool execution loop exceeded maximum iterations.", Name, model);
 		}
+		catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+		{
+			throw;
+		}
 		catch (Exception ex)
 		{
 			Logger.LogError(ex, "[Gemini] Exception during text generation.");

@@ -221,7 +221,7 @@ public sealed class GroqEngine : AiEngineBase
                 // Every round, including each tool-call round, first waits on the shared limiter;
                 // the limiter is static, so all GroqEngine instances in the process share its 20
                 // calls per minute.
-                var response = await HttpClient.SendAsync(httpRequest, cancellationToken);
+                using var response = await HttpClient.SendAsync(httpRequest, cancellationToken);
                 var responseJson = await response.Content.ReadAsStringAsync(cancellationToken);
 
                 if (response.IsSuccessStatusCode)
@@ -273,7 +273,9 @@ public sealed class GroqEngine : AiEngineBase
                             var functionName = tc?["function"]?["name"]?.ToString() ?? string.Empty;
                             var argumentsJson = tc?["function"]?["arguments"]?.ToString() ?? "{}";
 
-                            // Parse arguments as dictionary
+                            // Parse arguments as dictionary; arguments that are not a JSON object
+                            // give an error result instead of running the tool.
+                            string? argumentsError = null;
                             var argsDict = new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase);
                             try
                             {
@@ -288,9 +290,9 @@ public sealed class GroqEngine : AiEngineBase
                                     }
                                 }
                             }
-                            catch
+                            catch (Exception ex)
                             {
-                                // Argument parsing failure
+                                argumentsError = $"Error: the arguments of tool '{functionName}' are not a JSON object: {ex.Message}";
                             }
 
                             Logger.LogInformation("[Groq] Executing tool '{ToolName}' with args: {Args}", functionName, argumentsJson);
@@ -303,7 +305,9 @@ public sealed class GroqEngine : AiEngineBase
                                 Arguments = argsDict
                             };
 
-                            var toolResult = await request.ToolRegistry.ExecuteToolCallAsync(toolCallRequest, cancellationToken);
+                            var toolResult = argumentsError is null
+                                ? await request.ToolRegistry.ExecuteToolCallAsync(toolCallRequest, cancellationToken)
+                                : new AiToolCallResult { Result = argumentsError };
 
                             Logger.LogInformation("[Groq] Tool '{ToolName}' completed. Result length: {Length} chars.", functionName, toolResult.Result.Length);
                             // Console output is cut to the first 250 characters of the result; the
@@ -357,31 +361,19 @@ public sealed class GroqEngine : AiEngineBase
                      responseJson.Contains("tokens per minute", StringComparison.OrdinalIgnoreCase)))
                 {
                     // The fallback runs only once, since a request that is already on mixtral
-                    // skips this block, which stops endless recursion.
+                    // skips this block, which stops endless retries.
                     if (!string.Equals(model, "mixtral-8x7b-32768", StringComparison.OrdinalIgnoreCase))
                     {
                         Logger.LogWarning(
                             "[Groq] Rate limit or TPM capacity exceeded for model '{Model}'. Retrying automatically with high-TPM model 'mixtral-8x7b-32768'...",
                             model);
 
-                        // The retry keeps only the prompt and core settings; TopP, tool-round
-                        // history and earlier tool results are not copied, so the fallback starts
-                        // the conversation again.
-                        var retryRequest = new AiRequest
-                        {
-                            SystemInstruction = request.SystemInstruction,
-                            Prompt = request.Prompt ?? string.Empty,
-                            ResponseSchema = request.ResponseSchema,
-                            Temperature = request.Temperature,
-                            MaxTokens = request.MaxTokens,
-                            Model = "mixtral-8x7b-32768",
-                            ToolRegistry = request.ToolRegistry,
-                            EnableTools = request.EnableTools
-                        };
-
-                        // The retry runs the whole method again, including key selection, so it
-                        // may use a different key and waits on the limiter again.
-                        return await GenerateTextAsync(retryRequest, cancellationToken);
+                        // The retry sends the same conversation, tool rounds and results
+                        // included, with the same key and settings; it waits on the limiter again
+                        // and does not use up a tool round.
+                        model = "mixtral-8x7b-32768";
+                        currentIteration--;
+                        continue;
                     }
                 }
 
@@ -399,10 +391,12 @@ public sealed class GroqEngine : AiEngineBase
                 Logger.LogError("[Groq] API Error ({StatusCode}): {RawJson}", response.StatusCode, responseJson);
                 return AiResponse.Fail($"Groq API error ({response.StatusCode}): {responseJson}", Name, model);
             }
+            catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+            {
+                throw;
+            }
             catch (Exception ex)
             {
-                // OperationCanceledException is also caught here and turned into a Fail response
-                // instead of being rethrown.
                 Logger.LogError(ex, "[Groq] Exception during text generation.");
                 return AiResponse.Fail($"Groq exception: {ex.Message}", Name, model);
             }

@@ -87,7 +87,7 @@ public sealed class HuggingFaceEngine : AiEngineBase
 
         try
         {
-            var response = await HttpClient.SendAsync(httpRequest, cancellationToken);
+            using var response = await HttpClient.SendAsync(httpRequest, cancellationToken);
             var responseJson = await response.Content.ReadAsStringAsync(cancellationToken);
 
             if (response.IsSuccessStatusCode)

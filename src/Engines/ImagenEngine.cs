@@ -102,7 +102,7 @@ public override async Task<AiImageResponse> GenerateImageAsync(
 
     try
     {
-        HttpResponseMessage response = await HttpClient.PostAsync(endpoint, content, cancellationToken);
+        using HttpResponseMessage response = await HttpClient.PostAsync(endpoint, content, cancellationToken);
         string responseJson = await response.Content.ReadAsStringAsync(cancellationToken);
 
         if (response.IsSuccessStatusCode)

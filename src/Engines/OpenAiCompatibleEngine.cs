@@ -77,7 +77,7 @@ public class OpenAiCompatibleEngine : AiEngineBase
 
 		try
 		{
-			var response = await HttpClient.SendAsync(httpRequest, cancellationToken);
+			using var response = await HttpClient.SendAsync(httpRequest, cancellationToken);
 			var res = await response.Content.ReadAsStringAsync(cancellationToken);
 			if (response.IsSuccessStatusCode)
 			{
@@ -102,6 +102,10 @@ public class OpenAiCompatibleEngine : AiEngineBase
 			}
 
 			return AiResponse.Fail($"{Name} API error ({response.StatusCode}): {res}", Name, model);
+		}
+		catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+		{
+			throw;
 		}
 		catch (Exception ex)
 		{

@@ -70,6 +70,9 @@ public static class SchemaHelper
                 Type t when t == typeof(int) || t == typeof(long) || t == typeof(short) => "integer",
                 Type t when t == typeof(double) || t == typeof(float) || t == typeof(decimal) => "number",
                 Type t when t == typeof(bool) => "boolean",
+                // Dictionaries serialize as JSON objects, so they must not fall to the "array" case.
+                Type t when typeof(System.Collections.IDictionary).IsAssignableFrom(t)
+                    || (t.IsGenericType && (t.GetGenericTypeDefinition() == typeof(IDictionary<,>) || t.GetGenericTypeDefinition() == typeof(IReadOnlyDictionary<,>))) => "object",
                 Type t when typeof(System.Collections.IEnumerable).IsAssignableFrom(t) => "array", // Handles arrays and lists
                 _ => "object"
             };

@@ -142,7 +142,8 @@ public static class AiScratchManager
 
         FileInfo info = new FileInfo(filePath);
         // The index update runs after the write lock is released, so two saves can interleave
-        // between writing and indexing; the lock is taken again inside LoadIndex and SaveIndex.
+        // between writing and indexing; UpdateIndex takes the lock again for its whole
+        // load-change-save.
         UpdateIndex(engineName, fileName, purpose, info.Length, metadata);
 
         return filePath;
@@ -167,21 +168,26 @@ public static class AiScratchManager
 
     private static void UpdateIndex(string engineName, string fileName, string purpose, long sizeBytes, Dictionary<string, string>? metadata)
     {
-        ScratchIndex index = LoadIndex(engineName);
-
-        // Saving an existing name replaces its entry, so the index holds at most one item per file
-        // name regardless of case.
-        index.Files.RemoveAll(f => string.Equals(f.FileName, fileName, StringComparison.OrdinalIgnoreCase));
-        index.Files.Add(new ScratchIndexItem
+        // One lock around load, change and save, so a concurrent update cannot save an index that
+        // lacks this entry; the lock is reentrant, so LoadIndex and SaveIndex take it again.
+        lock (GetEngineLock(engineName))
         {
-            FileName = fileName,
-            Purpose = purpose,
-            CreatedUtc = DateTime.UtcNow,
-            FileSizeBytes = sizeBytes,
-            Metadata = metadata ?? new Dictionary<string, string>()
-        });
+            ScratchIndex index = LoadIndex(engineName);
 
-        SaveIndex(index);
+            // Saving an existing name replaces its entry, so the index holds at most one item per file
+            // name regardless of case.
+            index.Files.RemoveAll(f => string.Equals(f.FileName, fileName, StringComparison.OrdinalIgnoreCase));
+            index.Files.Add(new ScratchIndexItem
+            {
+                FileName = fileName,
+                Purpose = purpose,
+                CreatedUtc = DateTime.UtcNow,
+                FileSizeBytes = sizeBytes,
+                Metadata = metadata ?? new Dictionary<string, string>()
+            });
+
+            SaveIndex(index);
+        }
     }
 
     public static void ClearScratchDirectory(string engineName)

@@ -50,6 +50,7 @@ public sealed class AiEngineSettings
     public List<string> ObsoleteModels { get; set; } = [];
 
     [JsonPropertyName("ModelSettings")]
+    [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
     public Dictionary<string, AiModelSettings> ModelSettings { get; set; } = new(StringComparer.OrdinalIgnoreCase);
 
     [JsonPropertyName("IsOpenAiCompatible")]

@@ -20,8 +20,9 @@ public sealed class AiModelSettings
 
     /// <summary>
     /// Safety keys are matched case-insensitively, so "Harassment" and "harassment" refer to the
-    /// same entry.
+    /// same entry; loading fills this dictionary instead of replacing it, so the comparer stays.
     /// </summary>
     [JsonPropertyName("SafetySettings")]
+    [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
     public Dictionary<string, string> SafetySettings { get; set; } = new(StringComparer.OrdinalIgnoreCase);
 }

@@ -130,17 +130,19 @@ public sealed class AiSettings
                 settings.Groq.PreferredModel = "openai/gpt-oss-120b";
             }
 
-            if (!settings.Groq.Models.Contains("openai/gpt-oss-120b", StringComparer.OrdinalIgnoreCase))
+            if (!settings.Groq.Models.Contains("openai/gpt-oss-120b", StringComparer.OrdinalIgnoreCase)
+                && !settings.Groq.RemovedModels.Contains("openai/gpt-oss-120b", StringComparer.OrdinalIgnoreCase))
             {
                 settings.Groq.Models.Insert(0, "openai/gpt-oss-120b");
             }
 
             return settings;
         }
-        catch
+        catch (Exception ex)
         {
-            // If parsing fails, return default settings
-            return new AiSettings();
+            // A file that cannot be read or parsed is reported, not replaced by defaults that a
+            // later save would write over the user's keys and engines.
+            throw new InvalidDataException($"The settings file '{filePath}' could not be loaded: {ex.Message}", ex);
         }
     }
 

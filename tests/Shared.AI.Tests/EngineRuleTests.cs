@@ -29,6 +29,24 @@ public class EngineRuleTests
         Assert.True(reply.IsSuccess, reply.ErrorMessage);
         Assert.Equal("mixtral-8x7b-32768", reply.ModelUsed);
         Assert.Equal(["llama3-8b-8192", "mixtral-8x7b-32768"], handler.Requests.Select(request => (string?)JsonNode.Parse(request.Body)!["model"]));
+
+        // After a tool round, the retry sends the same conversation and the tool does not run again.
+        var toolRuns = 0;
+        var registry = new AiToolRegistry();
+        registry.Register(new AiTool { Name = "clock", Handler = (_, _) => Task.FromResult($"noon {++toolRuns}") });
+        var toolHandler = new ScriptedHandler(
+            (HttpStatusCode.OK, """{"choices":[{"message":{"tool_calls":[{"id":"c","function":{"name":"clock","arguments":"{}"}}]}}]}"""),
+            (HttpStatusCode.TooManyRequests, "{}"),
+            (HttpStatusCode.OK, GroqReply));
+        var conversation = new AiRequest { Messages = [new AiMessage { Content = "hi" }, new AiMessage { Role = "assistant", Content = "hello" }, new AiMessage { Content = "time?" }], EnableTools = true, ToolRegistry = registry };
+
+        var toolReply = await new GroqEngine(Settings("Groq", "llama3-8b-8192"), toolHandler.Client()).GenerateTextAsync(conversation);
+
+        Assert.True(toolReply.IsSuccess, toolReply.ErrorMessage);
+        Assert.Equal(1, toolRuns);
+        var sent = toolHandler.Requests.Select(request => JsonNode.Parse(request.Body)!["messages"]!.ToJsonString()).ToList();
+        Assert.Equal(sent[1], sent[2]);
+        Assert.Contains("noon 1", sent[2]);
     }
 
     [Fact]

@@ -18,6 +18,8 @@ public class ManagerTests
         public string Name { get; set; } = string.Empty;
 
         public int Count { get; set; }
+
+        public Dictionary<string, int> Tags { get; set; } = [];
     }
 
     private static AiManager Manager() => new(LoadStubSettings(StubUrl));
@@ -56,7 +58,7 @@ public class ManagerTests
         Assert.Equal(("pen", 3), (typed.Value!.Name, typed.Value.Count));
         Assert.True(fromEngine.IsSuccess, fromEngine.ErrorMessage);
         Assert.Equal(("cup", 2), (fromEngine.Value!.Name, fromEngine.Value.Count));
-        Assert.NotNull(request.ResponseSchema);
+        Assert.Equal("object", (string?)request.ResponseSchema!["properties"]!["Tags"]!["type"]);
     }
 
     [Fact]

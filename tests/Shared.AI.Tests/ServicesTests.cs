@@ -36,6 +36,10 @@ public class ServicesTests
         Assert.Contains("keep this", File.ReadAllText(Path.Combine(directory, item.FileName)));
         Assert.Equal(new FileInfo(Path.Combine(directory, item.FileName)).Length, item.FileSizeBytes);
 
+        // Saves of different files at the same time each keep their index entry.
+        await Task.WhenAll(Enumerable.Range(0, 16).Select(n => Task.Run(() => AiScratchManager.SaveScratchFileAsync("ScratchProbe", $"same-time-{n}.txt", "x", "test"))));
+        Assert.Equal(17, AiScratchManager.LoadIndex("ScratchProbe").Files.Count);
+
         AiScratchManager.ClearScratchDirectory("ScratchProbe");
         Assert.Equal(["index.json"], Directory.GetFiles(directory).Select(Path.GetFileName));
         Assert.Empty(AiScratchManager.LoadIndex("ScratchProbe").Files);

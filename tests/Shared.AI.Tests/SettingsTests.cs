@@ -41,6 +41,17 @@ public class SettingsTests
     }
 
     [Fact]
+    public void LoadOfABrokenFileFailsAndLeavesItAlone()
+    {
+        var path = TempFile(".json");
+        const string broken = """{"Mistral": {"ApiKey": "k1", "Models": [}}""";
+        File.WriteAllText(path, broken);
+
+        Assert.Throws<InvalidDataException>(() => AiSettings.Load(path));
+        Assert.Equal(broken, File.ReadAllText(path));
+    }
+
+    [Fact]
     public void SaveThenLoadKeepsUnknownProperties()
     {
         var path = TempFile(".json");
