@@ -69,7 +69,6 @@ public sealed class GroqEngine : AiEngineBase
             model = "openai/gpt-oss-120b";
         }
 
-        // --- Key Rotation Integration ---
         AiKeyInfo? keyInfo = Settings.SelectKey(preferFree: true);
         // Key order: rotated key, then the configured key, then GROQ_API_KEY. A rotated key that
         // is null falls through, but an empty string does not, and the whitespace check below then

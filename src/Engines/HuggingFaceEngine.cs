@@ -43,7 +43,6 @@ public sealed class HuggingFaceEngine : AiEngineBase
             ? request.Model
             : Settings.GetEffectiveModel();
 
-        // --- Key Rotation Integration ---
         AiKeyInfo? keyInfo = Settings.SelectKey(preferFree: true);
         // Key order is the same as in the Groq engine, with HF_TOKEN as the last resort.
         var apiKey = keyInfo?.Key ?? Settings.ApiKey ?? Environment.GetEnvironmentVariable("HF_TOKEN");
