@@ -98,9 +98,9 @@ public sealed class DeepSeekEngine : AiEngineBase
 				}
 				// Only the first choice is used; a reply missing "choices" yields empty text
 				// rather than an error.
-				var resNode = System.Text.Json.Nodes.JsonNode.Parse(res)?["choices"]?[0];
-				var text = resNode?["message"]?["content"]?.ToString() ?? string.Empty;
-				var finishReason = resNode?["finish_reason"]?.ToString();
+				var choice = System.Text.Json.Nodes.JsonNode.Parse(res)?["choices"]?[0];
+				var text = choice?["message"]?["content"]?.ToString() ?? string.Empty;
+				var finishReason = choice?["finish_reason"]?.ToString();
 				await SaveScratchFileAsync($"deepseek_response_{Guid.NewGuid():N}.json", res, "DeepSeek response", cancellationToken);
 				return new AiResponse { Content = text, EngineName = Name, ModelUsed = model, IsSuccess = true, FinishReason = finishReason };
 			}

@@ -191,15 +191,15 @@ public sealed class GeminiEngine : AiEngineBase
 
 				var root = JsonNode.Parse(lastRawResponse);
 				// Only the first candidate is examined, both for function calls and for text.
-				var candidates = root?["candidates"]?[0];
-				var responseContent = candidates?["content"] as JsonObject;
+				var candidate = root?["candidates"]?[0];
+				var responseContent = candidate?["content"] as JsonObject;
 				var responseParts = responseContent?["parts"] as JsonArray;
 				var functionCalls = responseParts?
 						.OfType<JsonObject>()
 						.Where(part => part["functionCall"] is JsonObject)
 						.Select(part => part["functionCall"]!.AsObject())
 						.ToArray() ?? [];
-				var finishReason = candidates?["finishReason"]?.ToString();
+				var finishReason = candidate?["finishReason"]?.ToString();
 
 				// Function calls that come back while tools are disabled are ignored, and the text
 				// parts are returned instead.

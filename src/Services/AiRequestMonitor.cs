@@ -58,14 +58,14 @@ public sealed class AiRequestMonitor(IProgress<string> progress)
         {
             // Each heartbeat creates a new delay; a timer that loses WhenAny is not cancelled and
             // simply expires.
-            var timeout = Task.Delay(HeartbeatInterval);
-            var completedTask = await Task.WhenAny(task, timeout);
+            var heartbeat = Task.Delay(HeartbeatInterval);
+            var completedTask = await Task.WhenAny(task, heartbeat);
 
-            if (completedTask == timeout)
+            if (completedTask == heartbeat)
             {
                 // Elapsed time is measured since the last feedback, not since the start, so each
                 // ReportFeedback postpones the timeout.
-                elapsed = StopwatchSeconds(Stopwatch.GetTimestamp() - Interlocked.Read(ref _lastFeedbackTimestamp));
+                elapsed = StopwatchElapsed(Stopwatch.GetTimestamp() - Interlocked.Read(ref _lastFeedbackTimestamp));
                 _progress?.Report($"{operation} läuft noch ({elapsed.TotalSeconds:0}s)...");
 
                 // Timeouts are only noticed at heartbeat boundaries, so a 20 s timeout fires at
@@ -100,12 +100,12 @@ public sealed class AiRequestMonitor(IProgress<string> progress)
 
         return await task;
 
-        static TimeSpan StopwatchSeconds(long timestamp)
+        static TimeSpan StopwatchElapsed(long timestampDifference)
         {
             // Example: a difference equal to Stopwatch.Frequency gives 1.0 and thus 10,000,000
             // ticks, one second, whatever the timer resolution.
-            var elapsedTicks = timestamp / (double)Stopwatch.Frequency;
-            return TimeSpan.FromTicks((long)(elapsedTicks * TimeSpan.TicksPerSecond));
+            var elapsedSeconds = timestampDifference / (double)Stopwatch.Frequency;
+            return TimeSpan.FromTicks((long)(elapsedSeconds * TimeSpan.TicksPerSecond));
         }
     }
 }
