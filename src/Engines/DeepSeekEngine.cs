@@ -17,7 +17,7 @@ public sealed class DeepSeekEngine : AiEngineBase
 	/// <param name="settings">The engine settings.</param>
 	/// <param name="httpClient">Optional shared HTTP client.</param>
 	/// <param name="logger">Optional logger.</param>
-	public DeepSeekEngine(AiEngineSettings settings, HttpClient? httpClient = null, global::Microsoft.Extensions.Logging.ILogger? logger = null) : base(settings, httpClient, logger)
+	public DeepSeekEngine(AiEngineSettings settings, HttpClient? httpClient = null, Microsoft.Extensions.Logging.ILogger? logger = null) : base(settings, httpClient, logger)
 	{
 	}
 

@@ -19,7 +19,7 @@ public sealed class GeminiEngine : AiEngineBase
 	/// <param name="settings">The engine settings.</param>
 	/// <param name="httpClient">Optional shared HTTP client.</param>
 	/// <param name="logger">Optional logger.</param>
-	public GeminiEngine(AiEngineSettings settings, HttpClient? httpClient = null, global::Microsoft.Extensions.Logging.ILogger? logger = null) : base(settings, httpClient, logger)
+	public GeminiEngine(AiEngineSettings settings, HttpClient? httpClient = null, ILogger? logger = null) : base(settings, httpClient, logger)
 	{
 	}
 

@@ -242,8 +242,7 @@ public sealed class GroqEngine : AiEngineBase
                     var finishReason = choice?["finish_reason"]?.ToString();
 
                     // Check for tool calls in the response
-                    var toolCallsNode = message?["tool_calls"];
-                    var toolCalls = toolCallsNode?.AsArray();
+                    var toolCalls = message?["tool_calls"]?.AsArray();
 
                     // Tool calls are run only when a registry is present; without one, the reply
                     // is returned as final content, which may be empty.

@@ -31,9 +31,7 @@ public sealed class AiManager
     /// </summary>
     private static AiToolRegistry CreateToolRegistry(DbConnection dbConn, IUserCallbackHandler handler)
     {
-        var registry = new AiToolRegistry();
-
-        return registry;
+        return new AiToolRegistry();
     }
 
     /// <summary>Gets the default registry of AI tools.</summary>

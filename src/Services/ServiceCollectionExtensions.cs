@@ -75,7 +75,7 @@ public static class ServiceCollectionExtensions
 
         // 6. Register the AI Orchestration Coordinator
         services.TryAddSingleton(sp => new AiManager(
-            sp.GetRequiredService<global::Galvaza.Shared.AI.Settings.AiSettings>(),
+            sp.GetRequiredService<AiSettings>(),
             sp.GetRequiredService<AiToolRegistry>(),
             dbConnection) { UserCallbackHandler = userCallbackHandler });
 
