@@ -94,7 +94,7 @@ public sealed class GroqEngine : AiEngineBase
         {
             var msgObj = new JsonObject
             {
-                ["role"] = msg.Role.ToString().ToLowerInvariant()
+                ["role"] = msg.Role.ToLowerInvariant()
             };
 
             // Text-only messages send content as a plain string; messages with images switch to

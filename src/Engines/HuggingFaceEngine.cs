@@ -60,8 +60,7 @@ public sealed class HuggingFaceEngine : AiEngineBase
 
         foreach (var message in request.GetEffectiveMessages())
         {
-            // Role is passed as the enum value, so its JSON form depends on the serializer
-            // settings; images on messages are dropped.
+            // Role and content are sent as they stand; images on messages are dropped.
             messages.Add(new
             {
                 role = message.Role,
